@@ -112,12 +112,13 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
         }
 
         /// <summary>
-        /// Runs on the grabber's callback thread, and m_writers is not locked, so Add or Remove
-        /// while samples are flowing can break the enumeration.
+        /// Runs on the grabber's callback thread; m_writers is locked, so Add and Remove wait for
+        /// the sample to reach every writer.
         /// </summary>
         private void OnAudioSample(object obj, IMFSample sample)
         {
             // Writers without an audio type are skipped, so a writer can record video only.
+            lock (m_writers)
             foreach (MediaSinkWriter writer in m_writers)
             {
                 if (writer.SinkAudioType != null)
@@ -131,6 +132,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
 
         private void OnVideoSample(object obj, IMFSample sample)
         {
+            lock (m_writers)
             foreach (MediaSinkWriter writer in m_writers)
             {
                 if (writer.SinkVideoType != null)
@@ -166,6 +168,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
 
         public void Add(MediaSinkWriter writer)
         {
+            lock (m_writers)
             m_writers.Add(writer);
         }
 
@@ -174,6 +177,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
         /// </summary>
         public void Remove(MediaSinkWriter writer)
         {
+            lock (m_writers)
             m_writers.Remove(writer);
         }
 

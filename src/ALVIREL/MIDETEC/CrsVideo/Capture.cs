@@ -51,6 +51,7 @@ namespace ALVIREL.MIDETEC.CrsVideo {
         public Capture(IntPtr hmon, IntPtr hwnd, int res = 1080, int fps = 30, int mbps = 4) {
             m_hmon = hmon;
             m_hwnd = hwnd;
+            m_res = res; m_fps = fps; m_mbps = mbps;
             // BgraSupport lets the device handle BGRA surfaces.
             m_d3dDevice = new Device(SharpDX.Direct3D.DriverType.Hardware, DeviceCreationFlags.BgraSupport);
             m_direct3D11Device = Direct3D11Helper.CreateDirect3DDeviceFromSharpDXDevice(m_d3dDevice);
