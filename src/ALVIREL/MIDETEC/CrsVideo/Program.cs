@@ -134,7 +134,7 @@ namespace ALVIREL.MIDETEC.CrsVideo {
             var hwnd = IntPtr.Zero;
             // Returns IntPtr.Zero for an exited process, and Main then returns without capturing.
             IntPtr gethwnd() {
-                var proc = Process.GetProcessById(argp.pid);
+                var proc = Process.GetProcesses().FirstOrDefault(p => p.Id == argp.pid);
                 if (proc == null) {
                     Debug.WriteLine("Cannot find process " + argp.pid);
                     return IntPtr.Zero;
