@@ -94,11 +94,11 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal
         }
 
         /// <summary>
-        /// Null capture is the end-of-stream marker checked by RequestSample.
+        /// Null capture is the end-of-stream marker checked by RequestSample; the event queue stays
+        /// so that RequestSample can still answer with MEEndOfStream.
         /// </summary>
         public void Dispose()
         {
-            COM.Release(ref m_eventQueue);
             COM.Release(ref m_streamDescriptor);
 
             m_capture?.Dispose();
