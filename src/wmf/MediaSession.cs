@@ -51,20 +51,28 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
         /// </summary>
         public void SetTopology(MediaSessionTopology topology)
         {
-            // set topology
-            topology.SetTopology(m_mediaSession);
+            // m_syncMutex is held from the action until the wait begins, so the notification
+            // cannot arrive before the wait and be lost; the same holds for Start and Close.
+            lock (m_syncMutex)
+            {
+                // set topology
+                topology.SetTopology(m_mediaSession);
 
-            // wait until the session is ready
-            WaitForSync(SyncEvent.Ready);
+                // wait until the session is ready
+                WaitForSync(SyncEvent.Ready);
+            }
         }
 
         public void Start()
         {
-            // start
-            m_mediaSession.Start();
+            lock (m_syncMutex)
+            {
+                // start
+                m_mediaSession.Start();
 
-            // wait until started
-            WaitForSync(SyncEvent.Started);
+                // wait until started
+                WaitForSync(SyncEvent.Started);
+            }
         }
 
         /// <summary>
@@ -82,11 +90,14 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
             // never started, or one already stopped by an error, returns at once.
             if (m_isRunning)
             {
-                // close
-                HResult hr = m_mediaSession.Close();
+                lock (m_syncMutex)
+                {
+                    // close
+                    HResult hr = m_mediaSession.Close();
 
-                // wait until closed
-                WaitForSync(SyncEvent.Closed);
+                    // wait until closed
+                    WaitForSync(SyncEvent.Closed);
+                }
             }
         }
 
@@ -217,8 +228,8 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
         
         /// <summary>
         /// Only one wait can be pending at a time; a second caller overwrites m_syncEvent. A
-        /// notification that arrives before the wait begins is lost, so the session action and the
-        /// wait must follow one another on a single thread.
+        /// notification that arrives before the wait begins is lost, so the session actions hold
+        /// m_syncMutex until their wait begins.
         /// </summary>
         private void WaitForSync(SyncEvent syncEvent)
         {
