@@ -98,11 +98,9 @@ namespace MediaFoundation {
         }
     }
 
-    internal class VideoProcessor : Transforms, IMFVideoProcessorControl {
+    internal class VideoProcessor : Transforms {
         protected override bool Accepts(IMFMediaType type, bool input) =>
             input ? Subtype(type) == MFMediaType.ARGB32 || Subtype(type) == MFMediaType.RGB32 : Subtype(type) == MFMediaType.NV12;
-
-        public HResult SetConstrictionSize(Misc.MFSize pConstrictionSize) => HResult.S_OK;
 
         /// <summary>Nearest-neighbour scaling, BT.601 studio-range colours, chroma from each 2x2 block's top-left pixel.</summary>
         protected override unsafe IMFSample Process(IMFSample input) {
