@@ -27,6 +27,10 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal {
         /// </summary>
         private User32.RECT                 m_crop;
         private MediaType                   m_videoType;
+        /// <summary>
+        /// Kept from frame to frame and made anew only when the frame size changes.
+        /// </summary>
+        private Texture2D                   m_staging;
 
         public static VideoCapture FromWindow(Device device, IntPtr hwnd) {
             return new VideoCapture(device, GraphicsCaptureItem.TryCreateFromWindowId(new WindowId { Value = (ulong)hwnd }), null);
@@ -74,6 +78,8 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal {
             m_session = null;
             m_framePool?.Dispose();
             m_framePool = null;
+            m_staging?.Dispose();
+            m_staging = null;
         }
 
         public MediaType GetMediaType() => m_videoType;
@@ -119,22 +125,24 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal {
                 description.CpuAccessFlags = CpuAccessFlags.Read;
                 description.BindFlags = BindFlags.None;
                 description.OptionFlags = ResourceOptionFlags.None;
-                using (var staging = new Texture2D(m_device, description)) {
-                    m_device.ImmediateContext.CopyResource(texture, staging);
-                    DataBox box = m_device.ImmediateContext.MapSubresource(staging, 0, MapMode.Read, MapFlags.None);
-                    COM.Check(buffer.Lock(out IntPtr data, out int maxLength, out int currentLength));
-                    int rows = Math.Clamp(description.Height - m_crop.Top, 0, height);
-                    int rowBytes = Math.Clamp(description.Width - m_crop.Left, 0, width) * 4;
-                    for (int y = 0; y < rows; y++) {
-                        IntPtr row = data + y * width * 4;
-                        Kernel32.RtlCopyMemory(row, box.DataPointer + (m_crop.Top + y) * box.RowPitch + m_crop.Left * 4, rowBytes);
-                        Kernel32.FillMemory(row + rowBytes, width * 4 - rowBytes, 0);
-                    }
-                    Kernel32.FillMemory(data + rows * width * 4, (height - rows) * width * 4, 0);
-                    m_device.ImmediateContext.UnmapSubresource(staging, 0);
-                    COM.Check(buffer.Unlock());
-                    COM.Check(buffer.SetCurrentLength(width * height * 4));
+                if (m_staging == null || m_staging.Description.Width != description.Width || m_staging.Description.Height != description.Height) {
+                    m_staging?.Dispose();
+                    m_staging = new Texture2D(m_device, description);
                 }
+                m_device.ImmediateContext.CopyResource(texture, m_staging);
+                DataBox box = m_device.ImmediateContext.MapSubresource(m_staging, 0, MapMode.Read, MapFlags.None);
+                COM.Check(buffer.Lock(out IntPtr data, out int maxLength, out int currentLength));
+                int rows = Math.Clamp(description.Height - m_crop.Top, 0, height);
+                int rowBytes = Math.Clamp(description.Width - m_crop.Left, 0, width) * 4;
+                for (int y = 0; y < rows; y++) {
+                    IntPtr row = data + y * width * 4;
+                    Kernel32.RtlCopyMemory(row, box.DataPointer + (m_crop.Top + y) * box.RowPitch + m_crop.Left * 4, rowBytes);
+                    Kernel32.FillMemory(row + rowBytes, width * 4 - rowBytes, 0);
+                }
+                Kernel32.FillMemory(data + rows * width * 4, (height - rows) * width * 4, 0);
+                m_device.ImmediateContext.UnmapSubresource(m_staging, 0);
+                COM.Check(buffer.Unlock());
+                COM.Check(buffer.SetCurrentLength(width * height * 4));
             }
             return buffer;
         }

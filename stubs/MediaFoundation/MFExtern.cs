@@ -121,7 +121,7 @@ namespace MediaFoundation {
         }
     }
 
-        public static class IMFActivateExtensions {
+    public static class IMFActivateExtensions {
         public static HResult ActivateObject<T>(this IMFActivate activate, out T ppv) {
             HResult hr = activate.ActivateObject(typeof(T).GUID, out object obj);
             ppv = (T)obj;
