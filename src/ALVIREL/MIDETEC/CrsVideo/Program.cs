@@ -147,7 +147,7 @@ namespace ALVIREL.MIDETEC.CrsVideo {
                 }
 
                 Debug.WriteLine("Using hwnd {0:x}", proc.MainWindowHandle);
-                var hwnd = GetProcessHandleFromHwnd(proc.MainWindowHandle);
+                var hwnd = proc.MainWindowHandle;
                 Debug.WriteLine("Actually using hwnd {0:x}", hwnd);
 
                 return hwnd;
