@@ -159,6 +159,7 @@ namespace ALVIREL.MIDETEC.CrsVideo {
             }
 
             var capture = Capture.FromWindow(hwnd, argp.res, argp.fps, argp.mbps);
+            Thread segmenter = null;
             try {
 
                 // For --file=C:\v\clip.mp4 this gives C:\v\clip.1.mp4 and C:\v\clip.2.mp4.
@@ -183,7 +184,8 @@ namespace ALVIREL.MIDETEC.CrsVideo {
                     // Blocks with an INFINITE timeout until any handle is signalled (waitAll is
                     // false), then clears isRunning. The loop tests isRunning only once per two
                     // segments, so a signal 5 s into an iteration lets about 25 s more run before
-                    // it exits.
+                    // it exits. It is a background thread, so a handle never signalled does not
+                    // keep the process alive once the session has ended.
                     new Thread(() => {
                         int r = 0;
                         if (validHandles.Count == 1) {
@@ -196,13 +198,13 @@ namespace ALVIREL.MIDETEC.CrsVideo {
                         lock (mutex) {
                             Monitor.PulseAll(mutex);
                         }
-                    }).Start();
+                    }) { IsBackground = true }.Start();
                 }
 
                 // Holds mutex for the whole loop. file2 starts at 0 s and file1 at 15 s; every 15
                 // s one writer is closed and reopened. Each closed file therefore covers about 30
                 // s, and the two files overlap by 15 s (0–30, 15–45, 30–60 and so on).
-                new Thread(() => {
+                segmenter = new Thread(() => {
                     MediaSinkWriter writer = null;
                     MediaSinkWriter writer2 = null;
                     try {
@@ -212,6 +214,7 @@ namespace ALVIREL.MIDETEC.CrsVideo {
                                 Thread.Sleep(segmentDuration);
                                 if (writer != null) {
                                     capture.DetachWriter(writer);
+                                    writer = null;
                                     // The target is deleted first because File.Move fails when the
                                     // destination exists; File.Delete ignores a missing file.
                                     if (autoSave) {
@@ -223,6 +226,7 @@ namespace ALVIREL.MIDETEC.CrsVideo {
                                 Thread.Sleep(segmentDuration);
                                 if(writer2 != null) {
                                     capture.DetachWriter(writer2);
+                                    writer2 = null;
                                     if (autoSave) {
                                         File.Delete(argp.file);
                                         File.Move(file2, argp.file);
@@ -245,7 +249,8 @@ namespace ALVIREL.MIDETEC.CrsVideo {
                         }
                     }
 
-                }).Start();
+                });
+                segmenter.Start();
 
                 // Main waits here for the media session to finish.
                 capture.Wait();
@@ -255,6 +260,10 @@ namespace ALVIREL.MIDETEC.CrsVideo {
                 Debug.WriteLine("error: " + e.Message);
             }
             // Runs even after an exception was caught above, so the pipeline is always torn down.
+            // The rotation is interrupted first, and its finally closes the partial segments while
+            // the sink still exists.
+            segmenter?.Interrupt();
+            segmenter?.Join();
             capture.Dispose();
             Debug.WriteLine("capture closed");
         }
