@@ -94,6 +94,15 @@ namespace CrsVideo.Tests {
             Thread.Sleep(300);
             failing.Session.QueueEvent(MediaEventType.MEError, Guid.Empty, HResult.E_FAIL, null);
             Assert.Throws<AggregateException>(() => waiter.Wait(5000));
+
+            // Notifications that come before the wait begins still end it.
+            var ended = new MediaSession();
+            ended.Session.QueueEvent(MediaEventType.MEEndOfPresentation, Guid.Empty, HResult.S_OK, null);
+            var failed = new MediaSession();
+            failed.Session.QueueEvent(MediaEventType.MEError, Guid.Empty, HResult.E_FAIL, null);
+            Thread.Sleep(300);
+            Assert.True(Task.Run(ended.Wait).Wait(5000));
+            Assert.Throws<AggregateException>(() => Task.Run(failed.Wait).Wait(5000));
         }
 
         static MediaSinkWriter Writer(MediaType video, RecordingWriter recorder) {

@@ -227,9 +227,10 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
         }
         
         /// <summary>
-        /// Only one wait can be pending at a time; a second caller overwrites m_syncEvent. A
-        /// notification that arrives before the wait begins is lost, so the session actions hold
-        /// m_syncMutex until their wait begins.
+        /// Only one wait can be pending at a time; a second caller overwrites m_syncEvent. The
+        /// session actions hold m_syncMutex until their wait begins, and every notification is
+        /// remembered in m_reached and an error in m_error, so one that arrives before its wait,
+        /// such as the end of presentation before Wait, ends that wait at once.
         /// </summary>
         private void WaitForSync(SyncEvent syncEvent)
         {
@@ -239,7 +240,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                 m_syncEvent = syncEvent;
 
                 // wait until notified (set to null)
-                while (m_syncEvent == syncEvent)
+                while (m_syncEvent == syncEvent && !m_reached.Contains(syncEvent) && m_error == null)
                 {
                     System.Threading.Monitor.Wait(m_syncMutex);
                 }
@@ -257,6 +258,8 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
         {
             lock (m_syncMutex)
             {
+                m_reached.Add(syncEvent);
+
                 // flush sync state
                 if (m_syncEvent == syncEvent)
                 {
@@ -286,6 +289,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
 
         private object m_syncMutex;
         private SyncEvent? m_syncEvent;
+        private readonly System.Collections.Generic.HashSet<SyncEvent> m_reached = new System.Collections.Generic.HashSet<SyncEvent>();
         private Exception m_error;
 
         private MediaSessionEvents m_eventHandler;
