@@ -137,6 +137,8 @@ namespace CrsVideo.Tests {
             var pcm = MediaType.PCM(24, 44100, 2);
             var ieee = MediaType.IEEE(32, 48000, 1);
             Assert.Equal((6u, 264600u, 4u, 192000u), (pcm.AudioBlockAlignment(), pcm.AudioByteRate(), ieee.AudioBlockAlignment(), ieee.AudioByteRate()));
+            var floatDefaults = MediaType.IEEE();
+            Assert.Equal((32u, 8u, 384000u), (floatDefaults.AudioSampleSize(), floatDefaults.AudioBlockAlignment(), floatDefaults.AudioByteRate()));
 
             var video = MediaType.H264(4_000_000, 30, 1280, 720).ToString();
             Assert.StartsWith("video { subtype='H264' frameSize='1280x720' frameRate='30Hz' ", video);
@@ -146,6 +148,7 @@ namespace CrsVideo.Tests {
             Assert.Contains("block='6' byteRate='264600' ", audio);
             Assert.Contains("MF_MT_ALL_SAMPLES_INDEPENDENT='1'", audio);
             Assert.DoesNotMatch("MF_MT_(MAJOR|SUBTYPE|AUDIO)", audio);
+            Assert.Contains("subtype='AAC' sampleSize='16bits' sampleRate='48000Hz' channels='2' block='0' byteRate='24000' ", MediaType.AAC().ToString());
         }
     }
 }

@@ -19,10 +19,10 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf {
         }
 
         /// <summary>
-        /// Float audio type; block alignment and byte rate are derived, so defaults give 4 bytes
-        /// per frame and 192000 bytes per second.
+        /// Float audio type; block alignment and byte rate are derived, so defaults give 8 bytes
+        /// per frame and 384000 bytes per second.
         /// </summary>
-        public static MediaType IEEE(uint bitsPerSample = 16, uint sampleRate = 48000, uint channels = 2) {
+        public static MediaType IEEE(uint bitsPerSample = 32, uint sampleRate = 48000, uint channels = 2) {
             var mt = new MediaType();
             mt.Type.SetGUID(MFAttributesClsid.MF_MT_MAJOR_TYPE, MFMediaType.Audio);
             mt.Type.SetGUID(MFAttributesClsid.MF_MT_SUBTYPE, MFMediaType.Float);
@@ -253,7 +253,9 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf {
             }
             else if (IsAudio())
             {
-                buf += $"audio {{ subtype='{MediaGuids.ConvertGuidToName(Subtype())}' sampleSize='{AudioSampleSize()}bits' sampleRate='{AudioSampleRate()}Hz' channels='{AudioChannels()}' block='{AudioBlockAlignment()}' byteRate='{AudioByteRate()}' ";
+                // Read unchecked, since AAC types carry no block alignment; a missing one shows 0.
+                m_mediaType.GetUINT32(MFAttributesClsid.MF_MT_AUDIO_BLOCK_ALIGNMENT, out uint block);
+                buf += $"audio {{ subtype='{MediaGuids.ConvertGuidToName(Subtype())}' sampleSize='{AudioSampleSize()}bits' sampleRate='{AudioSampleRate()}Hz' channels='{AudioChannels()}' block='{block}' byteRate='{AudioByteRate()}' ";
                 var filter = new List<string>
                 {
                     "MF_MT_MAJOR_TYPE",
