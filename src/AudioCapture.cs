@@ -27,11 +27,14 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal {
         private TimeSpan            m_timestamp;
 
         public static AudioCapture FromSystem() {
+            AudioCapture captureObject = null;
             try {
-                AudioCapture captureObject = new AudioCapture();
+                captureObject = new AudioCapture();
                 captureObject.StartSystemCapture();
                 return captureObject;
             } catch (Exception e) {
+                // Stops whatever had started, such as the silent playback.
+                captureObject?.Dispose();
                 Debug.WriteLine("Failed to start audio capture: " + e.Message);
             }
             return null;
@@ -83,6 +86,11 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal {
             };
             m_loopbackCapture.RecordingStopped += (s, a) => {
                 lock (m_mutex) {
+                    // A capture replaced by a restart was already disposed by Stop; its late event
+                    // must not touch the new one.
+                    if (s != m_loopbackCapture) {
+                        return;
+                    }
                     m_loopbackCapture?.Dispose();
                     m_loopbackCapture = null;
                     Monitor.PulseAll(m_mutex);
