@@ -7,12 +7,21 @@ using System.Runtime.InteropServices;
 using SharpDX.Direct3D11;
 
 namespace SharpDX.MediaFoundation {
-    public class DXGIDeviceManager {
+    public class DXGIDeviceManager : IDisposable {
+        private GCHandle m_handle;
+
         public DXGIDeviceManager() {
-            NativePointer = GCHandle.ToIntPtr(GCHandle.Alloc(this, GCHandleType.Weak));
+            m_handle = GCHandle.Alloc(this, GCHandleType.Weak);
+            NativePointer = GCHandle.ToIntPtr(m_handle);
         }
 
         public IntPtr NativePointer { get; }
+
+        public void Dispose() {
+            if (m_handle.IsAllocated) {
+                m_handle.Free();
+            }
+        }
 
         public void ResetDevice(Device device) {
         }

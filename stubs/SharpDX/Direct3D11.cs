@@ -77,7 +77,7 @@ namespace SharpDX.Direct3D11 {
         }
     }
 
-    public class Multithread {
+    public class Multithread : IDisposable {
         private object m_lock = new object();
 
         /// <summary>
@@ -88,6 +88,12 @@ namespace SharpDX.Direct3D11 {
 
         public void Enter() => Monitor.Enter(m_lock);
         public void Leave() => Monitor.Exit(m_lock);
+
+        /// <summary>
+        /// Releases the interface reference only; the device keeps its own.
+        /// </summary>
+        public void Dispose() {
+        }
     }
 
     public class Texture2D : IDisposable {

@@ -15,7 +15,7 @@ namespace Windows.Graphics.DirectX {
 }
 
 namespace Windows.Graphics.DirectX.Direct3D11 {
-    public interface IDirect3DDevice {
+    public interface IDirect3DDevice : IDisposable {
     }
 
     public interface IDirect3DSurface : IDisposable {
@@ -37,6 +37,8 @@ namespace Windows.Graphics.DirectX.Direct3D11 {
 
     internal class Direct3DDevice : IDirect3DDevice {
         public Device Device;
+
+        public void Dispose() => Device = null;
     }
 
     /// <summary>

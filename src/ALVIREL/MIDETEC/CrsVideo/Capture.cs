@@ -8,6 +8,7 @@
  * in Stop.
  */
 using System;
+using System.Diagnostics;
 using System.Threading;
 using SharpDX.Direct3D11;
 using ALVIREL.MIDETEC.CrsVideo.Internal;
@@ -60,6 +61,7 @@ namespace ALVIREL.MIDETEC.CrsVideo {
             // Protection is switched on because the device is shared through the DXGI device
             // manager with Media Foundation components that use it from their own threads.
             multithread.SetMultithreadProtected(true);
+            multithread.Dispose();
 
             // create DXGI device manager
             m_deviceManager = new SharpDX.MediaFoundation.DXGIDeviceManager();
@@ -94,6 +96,12 @@ namespace ALVIREL.MIDETEC.CrsVideo {
                 m_audioEncoder = null;
                 m_mediaSink?.Dispose();
                 m_mediaSink = null;
+                m_deviceManager?.Dispose();
+                m_deviceManager = null;
+                m_direct3D11Device?.Dispose();
+                m_direct3D11Device = null;
+                m_d3dDevice?.Dispose();
+                m_d3dDevice = null;
                 // Runs even for monitor capture, where m_hwnd is IntPtr.Zero.
                 User32.EnsureWindowVisible(m_hwnd);
                 Monitor.PulseAll(m_mutex);
@@ -106,22 +114,25 @@ namespace ALVIREL.MIDETEC.CrsVideo {
 
         /// <summary>
         /// The writer takes the sink's own input types, which are the types the encoders deliver
-        /// into the sink. If creation or BeginWriting throws, the partly built writer is disposed,
-        /// and null is then added to the sink and returned.
+        /// into the sink. If creation or BeginWriting throws, the error is logged, the partly built
+        /// writer is disposed, and null is returned without being added to the sink.
         /// </summary>
         public MediaSinkWriter AttachWriter(string filename) {
             MediaSinkWriter writer = null;
             try {
                 writer = MediaSinkWriter.Mp4File(filename, m_mediaSink.InputVideoType, m_mediaSink.InputAudioType, null, null, null, true);
                 COM.Check(writer.SinkWriter.BeginWriting());
-            } catch {
+            } catch (Exception e) {
+                Debug.WriteLine("Failed to attach writer " + filename + ": " + e.Message);
                 writer?.Dispose();
                 writer = null;
             }
             // Only adding the writer happens under the lock, so file creation does not hold up the
             // sink.
             lock(m_mutex) {
-                m_mediaSink.Add(writer);
+                if (writer != null) {
+                    m_mediaSink.Add(writer);
+                }
 
                 return writer;
             }
@@ -168,9 +179,11 @@ namespace ALVIREL.MIDETEC.CrsVideo {
                     bool invalidResolution = videoType.VideoFrameSize().Height != height || videoType.VideoFrameSize().Width != width;
                     bool invalidColorspace = videoType.Subtype() != MFMediaType.NV12;
                     if (invalidResolution || invalidColorspace) {
-                        // Only the frame-rate numerator is passed, so 30/1 gives 30, while
-                        // 30000/1001 gives 30000.
-                        MediaType dspVideoType = MediaType.NV12((uint)width, (uint)height, (uint)videoType.VideoFrameRate().Numerator);
+                        // The type is made at the rounded rate and then given the source's exact
+                        // ratio, so 30000/1001 stays 30000/1001 rather than becoming 30000.
+                        var rate = videoType.VideoFrameRate();
+                        MediaType dspVideoType = MediaType.NV12((uint)width, (uint)height, (uint)Math.Round((double)rate.Numerator / rate.Denominator));
+                        COM.Check(dspVideoType.Type.SetRatio(MFAttributesClsid.MF_MT_FRAME_RATE, (uint)rate.Numerator, (uint)rate.Denominator));
                         m_videoDSP = new VideoDSP(videoType, dspVideoType);
                         if(m_usingDeviceManager) {
                             m_videoDSP.SetD3DManager(m_deviceManager);
