@@ -26,14 +26,23 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
             m_dsp = (IMFTransform)Activator.CreateInstance(
                 Type.GetTypeFromCLSID(new Guid("f447b69e-1884-4a7e-8055-346f74d6edb3")));
 
-            // Input before output; a type the DSP rejects throws here.
-            COM.Check(m_dsp.SetInputType(0, inputType.Type, MFTSetTypeFlags.None));
-            COM.Check(m_dsp.SetOutputType(0, outputType.Type, MFTSetTypeFlags.None));
+            try
+            {
+                // Input before output; a type the DSP rejects throws here.
+                COM.Check(m_dsp.SetInputType(0, inputType.Type, MFTSetTypeFlags.None));
+                COM.Check(m_dsp.SetOutputType(0, outputType.Type, MFTSetTypeFlags.None));
 
-            // The transform is wrapped in a topology node so it can sit between audio source and
-            // encoder.
-            COM.Check(MFExtern.MFCreateTopologyNode(MFTopologyType.TransformNode, out m_audioNode));
-            COM.Check(m_audioNode.SetObject(m_dsp));
+                // The transform is wrapped in a topology node so it can sit between audio source and
+                // encoder.
+                COM.Check(MFExtern.MFCreateTopologyNode(MFTopologyType.TransformNode, out m_audioNode));
+                COM.Check(m_audioNode.SetObject(m_dsp));
+            }
+            catch
+            {
+                // The caller gets no object to dispose, so what was made is released here.
+                Dispose();
+                throw;
+            }
         }
 
         public void Dispose()

@@ -107,6 +107,12 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                 }
 
             }
+            catch
+            {
+                // The caller gets no object to dispose, so what was made is released here.
+                Dispose();
+                throw;
+            }
             finally
             {
                 // Activators are released on success and failure; the created encoder keeps its

@@ -103,11 +103,17 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                         sourceAttributes.CopyAllItems(mediaSample);
                 }
             }
+            catch
+            {
+                // The caller gets no sample on failure, so it is released here.
+                COM.Release(ref mediaSample);
+                throw;
+            }
             finally
             {
                 // If sample creation failed before the buffer existed, mediaBuffer is still null
                 // here.
-                mediaBuffer.Unlock();
+                mediaBuffer?.Unlock();
                 COM.Release(ref mediaBuffer);
             }
 

@@ -163,6 +163,11 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                 COM.Release(ref topologyNode);
                 throw;
             }
+            finally
+            {
+                // The node keeps its own reference to the stream sink.
+                COM.Release(ref streamSink);
+            }
         }
 
         /// <summary>

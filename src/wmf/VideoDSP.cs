@@ -77,6 +77,11 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf {
                 COM.Check(MFExtern.MFCreateTopologyNode(MFTopologyType.TransformNode, out m_videoNode));
                 COM.Check(m_videoNode.SetObject(m_dsp));
             }
+            catch {
+                // The caller gets no object to dispose, so what was made is released here.
+                Dispose();
+                throw;
+            }
             finally {
                 for (int i = 0; activateArr != null && i < activateArr.Length; ++i) {
                     COM.Release(ref activateArr[i]);
