@@ -270,9 +270,13 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal
         public HResult Shutdown()
         {
             // After this the event-queue methods return MF_E_SHUTDOWN, while Start and Stop would
-            // use a null queue.
+            // use a null queue. The queue is shut down under the lock, which ends pending requests.
             COM.Release(ref m_presentationDescriptor);
-            COM.Release(ref m_eventQueue);
+            lock (Lock)
+            {
+                m_eventQueue?.Shutdown();
+                COM.Release(ref m_eventQueue);
+            }
 
             // Disposing a stream also disposes its capture, so later RequestSample calls report
             // end of stream.

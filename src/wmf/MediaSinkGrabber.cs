@@ -147,6 +147,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
         /// </summary>
         public void Dispose()
         {
+            lock (m_writers)
             foreach (MediaSinkWriter writer in m_writers)
             {
                 writer?.Dispose();

@@ -528,9 +528,9 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                 // throws, m_videoType still refers to the disposed object.
                 m_videoType.Dispose();
                 COM.Check(spHandler.GetMediaTypeByIndex(chosenIndex, out pMediaType));
-                // Writes the chosen maximum frame rate back onto the type, which is the value the
-                // selection loop compared.
-                COM.Check(pMediaType.SetRatio(MFAttributesClsid.MF_MT_FRAME_RATE_RANGE_MAX, selectedFrameRateNumerator, selectedFrameRateDenominator));
+                // Sets the chosen maximum frame rate, the value the selection loop compared, as the
+                // type's frame rate.
+                COM.Check(pMediaType.SetRatio(MFAttributesClsid.MF_MT_FRAME_RATE, selectedFrameRateNumerator, selectedFrameRateDenominator));
                 m_videoType = new MediaType(pMediaType);
                 // Setting the current type changes the format the stream delivers. The source node
                 // built in the constructor points to this same descriptor, so it picks up the
