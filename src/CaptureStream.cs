@@ -46,7 +46,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal
 
             // Samples arrive on the capture's thread and are delivered only while a request is
             // pending.
-            m_capture.OnSample += new ISampleCapture.SampleHandler(capture_OnSample);
+            m_capture.OnSample += capture_OnSample;
         }
 
         private void adjustSampleTime(IMFSample sample)
@@ -73,14 +73,14 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal
             {
                 if (m_requests.Count > 0)
                 {
-                    object m_ptoken = m_requests.First.Value;
+                    object token = m_requests.First.Value;
                     m_requests.RemoveFirst();
 
-                    if (m_ptoken != null)
+                    if (token != null)
                     {
                         // The token is attached so the pipeline can match the sample to the
                         // request it answers.
-                        sample.SetUnknown(MFAttributesClsid.MFSampleExtension_Token, m_ptoken);
+                        sample.SetUnknown(MFAttributesClsid.MFSampleExtension_Token, token);
                     }
 
                     // Adjusted only after a request is found, so the base is the first delivered
@@ -88,7 +88,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal
                     adjustSampleTime(sample);
 
                     m_eventQueue.QueueEventParamUnk(MediaEventType.MEMediaSample, Guid.Empty, HResult.S_OK, sample);
-                    COM.Release(ref m_ptoken);
+                    COM.Release(ref token);
                 }
             }
         }
