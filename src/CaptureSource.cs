@@ -116,9 +116,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal
                 return HResult.MF_E_SHUTDOWN;
             }
 
-            HResult result = m_eventQueue.GetEvent(dwFlags, out ppEvent);
-
-            return result;
+            return m_eventQueue.GetEvent(dwFlags, out ppEvent);
         }
 
         public HResult BeginGetEvent(IMFAsyncCallback pCallback, object o)
@@ -130,9 +128,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal
                     return HResult.MF_E_SHUTDOWN;
                 }
 
-                HResult result = m_eventQueue.BeginGetEvent(pCallback, o);
-
-                return result;
+                return m_eventQueue.BeginGetEvent(pCallback, o);
             }
         }
 
@@ -146,9 +142,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal
                     return HResult.MF_E_SHUTDOWN;
                 }
 
-                HResult result = m_eventQueue.EndGetEvent(pResult, out ppEvent);
-
-                return result;
+                return m_eventQueue.EndGetEvent(pResult, out ppEvent);
             }
         }
 
@@ -161,9 +155,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal
                     return HResult.MF_E_SHUTDOWN;
                 }
 
-                HResult result = m_eventQueue.QueueEventParamVar(met, guidExtendedType, hrStatus, pvValue);
-
-                return result;
+                return m_eventQueue.QueueEventParamVar(met, guidExtendedType, hrStatus, pvValue);
             }
         }
 
