@@ -109,7 +109,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
         public static MediaSource FromFile(string filename)
         {
             IMFSourceResolver pSourceResolver = null;
-            MFObjectType ObjectType = MFObjectType.Invalid;
+            MFObjectType objectType = MFObjectType.Invalid;
             object pSource = null;
             IMFMediaSource pMediaSource = null;
             try
@@ -120,12 +120,12 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                         filename,
                         MFResolution.MediaSource,
                         null, // Optional property store.
-                        out ObjectType,
+                        out objectType,
                         out pSource));
                 // The cast throws InvalidCastException if the resolver returned a non-source
                 // object. The catch then releases the partly assigned reference.
                 pMediaSource = (IMFMediaSource)pSource;
-                return new MediaSource((IMFMediaSource)pSource);
+                return new MediaSource(pMediaSource);
             }
             catch (Exception)
             {
@@ -224,9 +224,6 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                 COM.Release(ref captureSource);
                 throw;
             }
-            finally
-            {
-            }
         }
 
         /// <summary>
@@ -250,9 +247,6 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                 audioCapture?.Dispose();
                 COM.Release(ref captureSource);
                 throw;
-            }
-            finally
-            {
             }
         }
 
@@ -278,9 +272,6 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                 COM.Release(ref captureSource);
                 throw;
             }
-            finally
-            {
-            }
         }
 
         /// <summary>
@@ -301,9 +292,6 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                 audioCapture?.Dispose();
                 COM.Release(ref captureSource);
                 throw;
-            }
-            finally
-            {
             }
         }
 
@@ -428,7 +416,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
             RemoveVideo();
             RemoveAudio();
             COM.Release(ref m_presentationDescriptor);
-            if (m_mediaSource is CaptureSource == false)
+            if (m_mediaSource is not CaptureSource)
             {
                 COM.Release(ref m_mediaSource);
             }
@@ -496,9 +484,9 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                         // return false.
                         COM.Check(pMediaType.GetRatio(MFAttributesClsid.MF_MT_FRAME_RATE_RANGE_MAX, ref frameRateNumerator, ref frameRateDenominator));
                         COM.Check(pMediaType.GetSize(MFAttributesClsid.MF_MT_FRAME_SIZE, ref width, ref height));
-                        double frameRate = (double)frameRateNumerator / (double)frameRateDenominator;
+                        double frameRate = (double)frameRateNumerator / frameRateDenominator;
                         if (subType != videoSubtype) continue;
-                        if (desiredFrameRate != 0 && frameRate != (double)desiredFrameRate) continue;
+                        if (desiredFrameRate != 0 && frameRate != desiredFrameRate) continue;
                         if (desiredWidth != 0 && width != desiredWidth) continue;
                         if (desiredHeight != 0 && height != desiredHeight) continue;
                         // Ordering example: 1920x1080 at 30 beats 1280x720 at 60, and 1920x1080 at
@@ -558,7 +546,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
             uint desiredBitsPerSample = 0, uint desiredSampleRate = 0, uint desiredChannels = 0)
         {
             IMFMediaTypeHandler spHandler = null;
-            int Count;
+            int count;
             int chosenIndex = -1;
             IMFMediaType pMediaType = null;
             try
@@ -568,12 +556,12 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                     return false;
                 }
                 COM.Check(m_audioStreamDescriptor.GetMediaTypeHandler(out spHandler));
-                COM.Check(spHandler.GetMediaTypeCount(out Count));
+                COM.Check(spHandler.GetMediaTypeCount(out count));
 
-                uint selectBitsPerSample = 0;
+                uint chosenBitsPerSample = 0;
                 uint chosenSampleRate = 0;
                 uint chosenChannels = 0;
-                for (int i = 0; i < Count; ++i)
+                for (int i = 0; i < count; ++i)
                 {
                     try
                     {
@@ -589,9 +577,9 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                         if (desiredBitsPerSample != 0 && bitsPerSample != desiredBitsPerSample) continue;
                         if (desiredSampleRate != 0 && sampleRate != desiredSampleRate) continue;
                         if (desiredChannels != 0 && channels != desiredChannels) continue;
-                        if (bitsPerSample > selectBitsPerSample || (bitsPerSample == selectBitsPerSample && sampleRate > chosenSampleRate) || (bitsPerSample == selectBitsPerSample && sampleRate == chosenSampleRate && channels > chosenChannels))
+                        if (bitsPerSample > chosenBitsPerSample || (bitsPerSample == chosenBitsPerSample && sampleRate > chosenSampleRate) || (bitsPerSample == chosenBitsPerSample && sampleRate == chosenSampleRate && channels > chosenChannels))
                         {
-                            selectBitsPerSample = bitsPerSample;
+                            chosenBitsPerSample = bitsPerSample;
                             chosenSampleRate = sampleRate;
                             chosenChannels = channels;
                             chosenIndex = i;
