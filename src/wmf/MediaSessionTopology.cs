@@ -73,15 +73,15 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                 return null;
 
             string s = "";
-            bool inout = node.InputVideoType != null || node.InputAudioType != null;
-            bool outin = node.OutputVideoType != null || node.OutputAudioType != null;
-            bool inAndOutCombined = inout && outin;
+            bool hasInput = node.InputVideoType != null || node.InputAudioType != null;
+            bool hasOutput = node.OutputVideoType != null || node.OutputAudioType != null;
+            bool inAndOutCombined = hasInput && hasOutput;
 
-            if (inout == true && outin == false)
+            if (hasInput && !hasOutput)
             {
                 s += "sink\n";
             }
-            else if (inout == false && outin == true)
+            else if (!hasInput && hasOutput)
             {
                 s += "source\n";
             }
@@ -92,22 +92,22 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
 
             if (node.InputVideoType != null)
             {
-                s += string.Format("\t{0}{1}\n", (inAndOutCombined ? "from " : ""), node.InputVideoType.ToString());
+                s += string.Format("\t{0}{1}\n", (inAndOutCombined ? "from " : ""), node.InputVideoType);
             }
 
             if (node.InputAudioType != null)
             {
-                s += string.Format("\t{0}{1}\n", (inAndOutCombined ? "from " : ""), node.InputAudioType.ToString());
+                s += string.Format("\t{0}{1}\n", (inAndOutCombined ? "from " : ""), node.InputAudioType);
             }
 
             if (node.OutputVideoType != null)
             {
-                s += string.Format("\t{0}{1}\n", (inAndOutCombined ? "to " : ""), node.OutputVideoType.ToString());
+                s += string.Format("\t{0}{1}\n", (inAndOutCombined ? "to " : ""), node.OutputVideoType);
             }
 
             if (node.OutputAudioType != null)
             {
-                s += string.Format("\t{0}{1}\n", (inAndOutCombined ? "to " : ""), node.OutputAudioType.ToString());
+                s += string.Format("\t{0}{1}\n", (inAndOutCombined ? "to " : ""), node.OutputAudioType);
             }
 
             return s;
