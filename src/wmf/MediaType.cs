@@ -185,14 +185,14 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf {
             var ret = new MFSize();
             // Throws through COM.Check if the frame size attribute is missing, which audio types
             // normally lack.
-            COM.Check(MFExtern.MFGetAttributeSize(m_mediaType, (Guid)MFAttributesClsid.MF_MT_FRAME_SIZE, out ret.cx, out ret.cy));
+            COM.Check(MFExtern.MFGetAttributeSize(m_mediaType, MFAttributesClsid.MF_MT_FRAME_SIZE, out ret.cx, out ret.cy));
             return ret;
         }
 
         public MFRatio VideoFrameRate()
         {
             int num, den;
-            COM.Check(MFExtern.MFGetAttributeRatio(m_mediaType, (Guid)MFAttributesClsid.MF_MT_FRAME_RATE, out num, out den));
+            COM.Check(MFExtern.MFGetAttributeRatio(m_mediaType, MFAttributesClsid.MF_MT_FRAME_RATE, out num, out den));
             return new MFRatio(num, den);
         }
 
@@ -237,7 +237,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf {
                 var rate = VideoFrameRate();
                 // Divides as double, so a 30000/1001 rate prints as roughly 29.97Hz; a zero
                 // denominator prints Infinity or NaN.
-                buf += $"video {{ subtype='{MediaGuids.ConvertGuidToName(Subtype())}' frameSize='{size.cx}x{size.cy}' frameRate='{(double)rate.Numerator/(double)rate.Denominator}Hz' ";
+                buf += $"video {{ subtype='{MediaGuids.ConvertGuidToName(Subtype())}' frameSize='{size.cx}x{size.cy}' frameRate='{(double)rate.Numerator/rate.Denominator}Hz' ";
 
                 // Attributes already shown in the summary are skipped so they are not listed
                 // twice.
@@ -310,9 +310,9 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf {
             {
                 Guid guid;
                 var hr = attributesContainer.GetItemByIndex(index, out guid, propVariant);
-                // 0x80070057 is E_INVALIDARG, returned once the index passes the last attribute,
-                // so it ends the loop; other failures skip only that index.
-                if ((int)hr == unchecked((int)0x80070057))
+                // E_INVALIDARG is returned once the index passes the last attribute, so it ends the
+                // loop; other failures skip only that index.
+                if (hr == HResult.E_INVALIDARG)
                 {
                     break;
                 }
@@ -344,12 +344,12 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf {
         /// </summary>
         public static string ConvertPropVariantToString(PropVariant propVariant, bool appendGuidToGuidNames)
         {
-            if ((ConstPropVariant)propVariant == (ConstPropVariant)null)
+            if (propVariant == null)
                 return "no value";
 
-            if (((ConstPropVariant)propVariant).GetVariantType() == PropVariant.VariantType.Guid)
+            if (propVariant.GetVariantType() == PropVariant.VariantType.Guid)
             {
-                var guid = ((ConstPropVariant)propVariant).GetGuid();
+                var guid = propVariant.GetGuid();
                 if (appendGuidToGuidNames)
                 {
                     return MediaGuids.ConvertGuidToName(guid) + " (" + guid.ToString() + ")";
