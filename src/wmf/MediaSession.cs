@@ -17,9 +17,8 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
             m_syncMutex = new object();
             
             // create the media session
-            IMFAttributes mfAttributes = null;
             // Passing null attributes creates the session with default settings.
-            COM.Check(MFExtern.MFCreateMediaSession(mfAttributes, out m_mediaSession));
+            COM.Check(MFExtern.MFCreateMediaSession(null, out m_mediaSession));
 
             // create our event handler and hook it up to the media session
             m_eventHandler = new MediaSessionEvents(this);
@@ -93,7 +92,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                 lock (m_syncMutex)
                 {
                     // close
-                    HResult hr = m_mediaSession.Close();
+                    m_mediaSession.Close();
 
                     // wait until closed
                     WaitForSync(SyncEvent.Closed);
@@ -326,7 +325,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
         {
             HResult hr = HResult.S_OK;
             IMFMediaEvent ev = null;
-            MediaEventType eventType = (MediaEventType)0;
+            MediaEventType eventType = MediaEventType.MEUnknown;
 
             lock (this)
             {
