@@ -42,7 +42,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf {
             get { return null; }
         }
 
-        public VideoDSP(MediaType inputType, MediaType outputType, MFT_EnumFlag flags = 0) {
+        public VideoDSP(MediaType inputType, MediaType outputType, MFT_EnumFlag flags = MFT_EnumFlag.None) {
             m_inputVideoType = inputType;
             m_outputVideoType = outputType;
 
@@ -67,12 +67,12 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf {
                     throw new Exception("No video dsp found");
                 }
 
-                COM.Check(IMFActivateExtensions.ActivateObject(activateArr[0], out m_dsp));
+                COM.Check(activateArr[0].ActivateObject(out m_dsp));
                 COM.Check(m_dsp.GetAttributes(out m_attributes));
                 // The input type is set before the output type, since the processor may refuse an
                 // output type until an input type is known.
-                COM.Check(m_dsp.SetInputType(0, inputType.Type, 0));
-                COM.Check(m_dsp.SetOutputType(0, outputType.Type, 0));
+                COM.Check(m_dsp.SetInputType(0, inputType.Type, MFTSetTypeFlags.None));
+                COM.Check(m_dsp.SetOutputType(0, outputType.Type, MFTSetTypeFlags.None));
      
                 COM.Check(MFExtern.MFCreateTopologyNode(MFTopologyType.TransformNode, out m_videoNode));
                 COM.Check(m_videoNode.SetObject(m_dsp));
