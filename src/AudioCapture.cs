@@ -55,11 +55,11 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal {
             m_loopbackCapture.DataAvailable += (s, a) => {
                 // Duration equals bytes divided by bytes per second; 3840 bytes of 48 kHz stereo
                 // 32-bit float (384000 B/s) gives 10 ms.
-                TimeSpan duration = TimeSpan.FromSeconds((double)a.BytesRecorded / (double)m_loopbackCapture.WaveFormat.AverageBytesPerSecond);
+                TimeSpan duration = TimeSpan.FromSeconds((double)a.BytesRecorded / m_loopbackCapture.WaveFormat.AverageBytesPerSecond);
                 IMFMediaBuffer buffer = null;
                 IMFSample sample = null;
                 try {
-                    MediaFoundation.MFExtern.MFCreateAlignedMemoryBuffer(a.BytesRecorded, 3, out buffer);
+                    MFExtern.MFCreateAlignedMemoryBuffer(a.BytesRecorded, 3, out buffer);
                     buffer.Lock(out UnmanagedMemoryStream stream);
                     stream.Write(a.Buffer, 0, a.BytesRecorded);
                     buffer.Unlock();
@@ -97,7 +97,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal {
                 }
             };
             m_audioType = MediaType.IEEE((uint)m_loopbackCapture.WaveFormat.BitsPerSample, (uint)m_loopbackCapture.WaveFormat.SampleRate, (uint)m_loopbackCapture.WaveFormat.Channels);
-            var silence = WaveExtensionMethods.ToSampleProvider(new SilenceProvider(m_loopbackCapture.WaveFormat));
+            var silence = new SilenceProvider(m_loopbackCapture.WaveFormat).ToSampleProvider();
             m_silencePlayback = new WaveOutEvent();
             m_silencePlayback.Init(silence);
             m_silencePlayback.Play();
