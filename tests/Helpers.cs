@@ -12,39 +12,39 @@ using Xunit;
 
 namespace CrsVideo.Tests {
     /// <summary>Reflection, X11 windows of the test display, and checks of recorded files.</summary>
-    static class H {
-        const string X = "libX11.so.6";
-        [DllImport(X)] static extern IntPtr XOpenDisplay(string name);
-        [DllImport(X)] static extern IntPtr XDefaultRootWindow(IntPtr d);
-        [DllImport(X)] static extern IntPtr XCreateSimpleWindow(IntPtr d, IntPtr parent, int x, int y, uint w, uint h, uint border, ulong borderPixel, ulong background);
-        [DllImport(X)] static extern int XMapWindow(IntPtr d, IntPtr w);
-        [DllImport(X)] static extern int XSync(IntPtr d, bool discard);
-        [DllImport(X)] static extern int XSetWindowBackground(IntPtr d, IntPtr w, ulong pixel);
-        [DllImport(X)] static extern int XClearWindow(IntPtr d, IntPtr w);
-        [DllImport(X)] static extern int XDestroyWindow(IntPtr d, IntPtr w);
+    static class Helpers {
+        const string LibX11 = "libX11.so.6";
+        [DllImport(LibX11)] static extern IntPtr XOpenDisplay(string name);
+        [DllImport(LibX11)] static extern IntPtr XDefaultRootWindow(IntPtr d);
+        [DllImport(LibX11)] static extern IntPtr XCreateSimpleWindow(IntPtr d, IntPtr parent, int x, int y, uint w, uint h, uint border, ulong borderPixel, ulong background);
+        [DllImport(LibX11)] static extern int XMapWindow(IntPtr d, IntPtr w);
+        [DllImport(LibX11)] static extern int XSync(IntPtr d, bool discard);
+        [DllImport(LibX11)] static extern int XSetWindowBackground(IntPtr d, IntPtr w, ulong pixel);
+        [DllImport(LibX11)] static extern int XClearWindow(IntPtr d, IntPtr w);
+        [DllImport(LibX11)] static extern int XDestroyWindow(IntPtr d, IntPtr w);
 
-        static readonly IntPtr D = XOpenDisplay(null);
-        public static IntPtr Root => XDefaultRootWindow(D);
+        static readonly IntPtr Display = XOpenDisplay(null);
+        public static IntPtr Root => XDefaultRootWindow(Display);
 
         public static IntPtr Window(uint rgb) {
-            var w = XCreateSimpleWindow(D, Root, 0, 0, 320, 240, 0, 0, rgb);
-            XMapWindow(D, w);
-            XSync(D, false);
+            var w = XCreateSimpleWindow(Display, Root, 0, 0, 320, 240, 0, 0, rgb);
+            XMapWindow(Display, w);
+            XSync(Display, false);
             return w;
         }
 
         public static void Paint(IntPtr w, uint rgb) {
-            XSetWindowBackground(D, w, rgb);
-            XClearWindow(D, w);
-            XSync(D, false);
+            XSetWindowBackground(Display, w, rgb);
+            XClearWindow(Display, w);
+            XSync(Display, false);
         }
 
         public static void Destroy(IntPtr w) {
-            XDestroyWindow(D, w);
-            XSync(D, false);
+            XDestroyWindow(Display, w);
+            XSync(Display, false);
         }
 
-        public static object F(object o, string name) => Field(o, name).GetValue(o);
+        public static object FieldValue(object o, string name) => Field(o, name).GetValue(o);
         public static void Set(object o, string name, object v) => Field(o, name).SetValue(o, v);
         static FieldInfo Field(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
         public static T New<T>(params object[] a) => (T)Activator.CreateInstance(typeof(T), BindingFlags.NonPublic | BindingFlags.Instance, null, a, null);

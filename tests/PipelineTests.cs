@@ -26,7 +26,7 @@ namespace CrsVideo.Tests {
         [Fact]
         public void CaptureStreamAnswersRequests() {
             var capture = new FakeCapture(Video(64));
-            var stream = (CaptureStream)H.F(new CaptureSource(capture), "m_videoStream");
+            var stream = (CaptureStream)Helpers.FieldValue(new CaptureSource(capture), "m_videoStream");
             var dropped = capture.Raise(5_000_000);
             Assert.Equal(HResult.MF_E_NO_EVENTS_AVAILABLE, stream.GetEvent(MFEventFlag.NoWait, out _));
 
@@ -72,12 +72,12 @@ namespace CrsVideo.Tests {
 
         [Fact]
         public void MediaSourceKeepsFirstVideoAndAudioStream() {
-            var both = H.New<MediaSource>(new CaptureSource(new FakeCapture(Video(64)), new FakeCapture(MediaType.PCM())));
+            var both = Helpers.New<MediaSource>(new CaptureSource(new FakeCapture(Video(64)), new FakeCapture(MediaType.PCM())));
             Assert.Equal((0, 1), (both.VideoStreamIndex, both.AudioStreamIndex));
             Assert.True(both.OutputAudioType.IsAudio());
             Assert.NotNull(both.AudioNode);
 
-            var twoVideos = H.New<MediaSource>(new CaptureSource(new FakeCapture(Video(64)), new FakeCapture(Video(32))));
+            var twoVideos = Helpers.New<MediaSource>(new CaptureSource(new FakeCapture(Video(64)), new FakeCapture(Video(32))));
             Assert.Equal((0, -1), (twoVideos.VideoStreamIndex, twoVideos.AudioStreamIndex));
             Assert.Equal(64, twoVideos.OutputVideoType.VideoFrameSize().Width);
             Assert.Null(twoVideos.AudioNode);
@@ -107,13 +107,13 @@ namespace CrsVideo.Tests {
 
         static MediaSinkWriter Writer(MediaType video, RecordingWriter recorder) {
             var w = MediaSinkWriter.Mp4File(Path.Combine(Path.GetTempPath(), "crs-unused.mp4"), video, null, null, null, null, true);
-            H.Set(w, "m_sinkWriter", recorder);
+            Helpers.Set(w, "m_sinkWriter", recorder);
             return w;
         }
 
         static void Grab(MediaSinkGrabber g, string callback) {
             var p = Marshal.AllocHGlobal(8);
-            ((MediaSinkGrabberCallback)H.F(g, callback)).OnProcessSample(Guid.Empty, 0, 0, 0, p, 8);
+            ((MediaSinkGrabberCallback)Helpers.FieldValue(g, callback)).OnProcessSample(Guid.Empty, 0, 0, 0, p, 8);
             Marshal.FreeHGlobal(p);
         }
 

@@ -22,13 +22,13 @@ namespace CrsVideo.Tests {
         [Fact] // J4, with a second writer attached later, and Dispose ending a Wait
         public void RecordsAWindow() {
             string first = File("first"), second = File("second");
-            var window = H.Window(Red);
+            var window = Helpers.Window(Red);
             try {
                 var capture = Capture.FromWindow(window, 720, 30, 4);
                 var waiter = Task.Run(capture.Wait);
                 var w1 = capture.AttachWriter(first);
                 Thread.Sleep(2000);
-                H.Paint(window, Blue);
+                Helpers.Paint(window, Blue);
                 Thread.Sleep(500);
                 var w2 = capture.AttachWriter(second);
                 Thread.Sleep(2000);
@@ -38,29 +38,29 @@ namespace CrsVideo.Tests {
                 capture.Dispose();
                 Assert.True(waiter.Wait(10000));
             } finally {
-                H.Destroy(window);
+                Helpers.Destroy(window);
             }
-            H.Check(first, "h264,1280,720", 4.5, Red);
-            H.Check(second, "h264,1280,720", 2, Blue);
+            Helpers.Check(first, "h264,1280,720", 4.5, Red);
+            Helpers.Check(second, "h264,1280,720", 2, Blue);
         }
 
         [Fact]
         public void MissingWindowThrows() {
-            var window = H.Window(Red);
-            H.Destroy(window);
+            var window = Helpers.Window(Red);
+            Helpers.Destroy(window);
             Assert.True(Task.Run(() => Assert.ThrowsAny<Exception>(() => Capture.FromWindow(window, 720, 30, 4))).Wait(10000));
         }
 
         [Fact] // J5
         public void RecordsTheMonitor() {
             var file = File("monitor");
-            H.Paint(H.Root, Green);
-            using (var capture = Capture.FromMonitor(H.Root, 1080, 30, 4)) {
+            Helpers.Paint(Helpers.Root, Green);
+            using (var capture = Capture.FromMonitor(Helpers.Root, 1080, 30, 4)) {
                 var w = capture.AttachWriter(file);
                 Thread.Sleep(2000);
                 capture.DetachWriter(w);
             }
-            H.Check(file, "h264,1920,1080", 2, Green);
+            Helpers.Check(file, "h264,1920,1080", 2, Green);
         }
     }
 }
