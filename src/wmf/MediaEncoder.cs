@@ -57,10 +57,10 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal.wmf
                   inputTypeInfo,
                   outputTypeInfo,
                   out activators,
-                  out int numActivated
+                  out int count
                   ));
 
-                if (numActivated == 0)
+                if (count == 0)
                 {
                     throw new Exception("No encoder found");
                 }
