@@ -109,7 +109,7 @@ namespace ALVIREL.MIDETEC.CrsVideo {
                 from process in Process.GetProcesses()
                 where
                     !String.IsNullOrWhiteSpace(process.MainWindowTitle) &&
-                     Internal.WindowEnumerationHelper.IsWindowValidForCapture(process.MainWindowHandle)
+                     WindowEnumerationHelper.IsWindowValidForCapture(process.MainWindowHandle)
                     select new ProcessInfo {
                         name = process.MainWindowTitle,
                         hwnd = process.MainWindowHandle,
