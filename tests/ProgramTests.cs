@@ -19,12 +19,12 @@ namespace CrsVideo.Tests {
             return string.Join(",", "pid res fps mbps file saveRequest cancelRequest".Split(' ').Select(n => a.GetType().GetField(n).GetValue(a)));
         }
 
-        [Fact] // J1: .NET on Linux reports no main windows, so the list is empty
+        [Fact] // .NET on Linux reports no main windows, so the list is empty
         public void ListModeReturns() {
             Assert.DoesNotContain("hwnd = ", Run());
         }
 
-        [Fact] // J2, J3: without a main window record mode ends before capturing
+        [Fact] // Without a main window record mode ends before capturing
         public void RecordModeEndsWithoutMainWindow() {
             var file = Path.Combine(Path.GetTempPath(), "crs-none.mp4");
             var log = Run("--pid=" + Environment.ProcessId, "--file=" + file, "--save_request=0x10", "--cancel_request=0x11");

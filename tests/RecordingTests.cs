@@ -19,7 +19,7 @@ namespace CrsVideo.Tests {
             return f;
         }
 
-        [Fact] // J4, with a second writer attached later, and Dispose ending a Wait
+        [Fact] // A second writer attached later, and Dispose ending a Wait
         public void RecordsAWindow() {
             string first = File("first"), second = File("second");
             var window = Helpers.Window(Red);
@@ -51,7 +51,7 @@ namespace CrsVideo.Tests {
             Assert.True(Task.Run(() => Assert.ThrowsAny<Exception>(() => Capture.FromWindow(window, 720, 30, 4))).Wait(10000));
         }
 
-        [Fact] // J5
+        [Fact]
         public void RecordsTheMonitor() {
             var file = File("monitor");
             Helpers.Paint(Helpers.Root, Green);
