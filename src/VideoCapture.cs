@@ -19,6 +19,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal {
     class VideoCapture : ISampleCapture {
         private const int                   FrameRate = 30;
         private Device                      m_device;
+        private Multithread                 m_multithread;
         private Direct3D11CaptureFramePool  m_framePool;
         private GraphicsCaptureSession      m_session;
         /// <summary>
@@ -65,6 +66,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal {
                 throw new ArgumentException("Cannot capture this window or monitor");
             }
             m_device = device;
+            m_multithread = device.QueryInterface<Multithread>();
             m_crop = crop ?? new User32.RECT { Right = item.Size.Width, Bottom = item.Size.Height };
             m_videoType = MediaType.ARGB32((uint)(m_crop.Right - m_crop.Left), (uint)(m_crop.Bottom - m_crop.Top), FrameRate);
             m_framePool = Direct3D11CaptureFramePool.CreateFreeThreaded(Direct3D11Helper.CreateDirect3DDeviceFromSharpDXDevice(device), DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, item.Size);
@@ -80,6 +82,8 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal {
             m_framePool = null;
             m_staging?.Dispose();
             m_staging = null;
+            m_multithread?.Dispose();
+            m_multithread = null;
         }
 
         public MediaType GetMediaType() => m_videoType;
@@ -94,7 +98,7 @@ namespace ALVIREL.MIDETEC.CrsVideo.Internal {
                     if (frame == null) {
                         return;
                     }
-                    using (new MultithreadLock(m_device.QueryInterface<Multithread>()))
+                    using (new MultithreadLock(m_multithread))
                     using (var surface = new SurfaceWithInfo { Surface = frame.Surface, SystemRelativeTime = frame.SystemRelativeTime }) {
                         buffer = CopyToBuffer(surface);
                         COM.Check(MFExtern.MFCreateSample(out sample));
